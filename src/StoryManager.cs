@@ -150,6 +150,8 @@ public class StoryManager : MonoBehaviour
     void Awake()
     {
         RefreshGlobalVariables();
+        // The name the player chose in the name popup; "Me" until then.
+        mainActorCustomName = PlayerPrefs.GetString("CustomPlayerName", "Me");
         placeForInterstitial = false;
         currentStoryItemIndexList = new List<int>();
         currentStoryItemNodeList = new List<XmlNode>();
