@@ -48,12 +48,12 @@ static class Program
         PlayerPrefs.Save();
     }
 
-    /// <summary>Runs frames until the screen has not changed for a simulated second.</summary>
+    /// <summary>Runs frames until the screen has not changed for three simulated seconds.</summary>
     static void WaitForPlayer()
     {
         string last = null;
         float still = 0f;
-        for (float t = 0f; t < 30f && still < 1f; t += Player.Step)
+        for (float t = 0f; t < 30f && still < 3f; t += Player.Step)
         {
             Player.Frame();
             string now = string.Join("\n", Screen());

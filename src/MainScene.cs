@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The chapter list of the main scene. Each chapter item (Chapter01, Chapter02, ...) has a Lock and
-/// a TimerText; the list is revealed by TransitionDepartingAfterChapter.
+/// a TimerText; the list stays hidden until TransitionDepartingAfterChapter reveals it.
 /// </summary>
 public class MainScene : MonoBehaviour
 {
@@ -14,7 +14,6 @@ public class MainScene : MonoBehaviour
     /// </summary>
     public static bool animateChapterUnlock;
 
-    public GameObject transition;
     public Transform chaptersHolder;
     public NativeAdChapterController nativeAdChapterController;
 
@@ -59,7 +58,7 @@ public class MainScene : MonoBehaviour
 
     public void TransitionDepartingAfterChapter()
     {
-        transition.SetActive(false);
+        chaptersHolder.gameObject.SetActive(true);
 
         if (animateChapterUnlock)
         {

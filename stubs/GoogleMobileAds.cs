@@ -16,6 +16,16 @@ namespace GoogleMobileAds.Api
         public static Queue<object> rewardedAnswers = new Queue<object>();
         public static List<string> requestedAdUnits = new List<string>();
 
+        /// <summary>A new start of the app: nothing queued, a new rewarded video object.</summary>
+        public static void Reset()
+        {
+            nativeAnswers.Clear();
+            bannerAnswers.Clear();
+            rewardedAnswers.Clear();
+            requestedAdUnits.Clear();
+            RewardBasedVideoAd.Instance = new RewardBasedVideoAd();
+        }
+
         internal static void Answer(Queue<object> answers, string adUnitId, Action<object> loaded, Action<string> failed)
         {
             requestedAdUnits.Add(adUnitId);
@@ -164,7 +174,7 @@ namespace GoogleMobileAds.Api
 
     public class RewardBasedVideoAd
     {
-        public static readonly RewardBasedVideoAd Instance = new RewardBasedVideoAd();
+        public static RewardBasedVideoAd Instance { get; internal set; } = new RewardBasedVideoAd();
         private Reward loaded;
         public event EventHandler<EventArgs> OnAdLoaded;
         public event EventHandler<Reward> OnAdRewarded;

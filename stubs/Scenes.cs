@@ -27,6 +27,9 @@ public static class Scenes
         { "chapter03", new Uri(Path.Combine(AppContext.BaseDirectory, "Resources", "Bundles", "chapter03")).AbsoluteUri }
     };
 
+    /// <summary>Settings: the script each chapter scene reads from Resources/, by scene, when it is not the scene's name.</summary>
+    public static Dictionary<string, string> chapterScripts = new Dictionary<string, string>();
+
     private static readonly string[] languages = { "br", "de", "es", "fr", "id", "it", "pt", "ru", "sr", "tr" };
 
     public static void Register()
@@ -107,7 +110,7 @@ public static class Scenes
         Add<Camera>(null, "Main Camera");
         Transform canvas = Child(null, "Canvas").transform;
         MainScene main = Add<MainScene>(canvas, "MainScene");
-        main.chaptersHolder = Child(main.transform, "ChapterList").transform;
+        main.chaptersHolder = Inactive(Child(main.transform, "ChapterList")).transform;
         for (int i = 1; i <= GlobalVariables.numberOfChaptersInAPK; i++)
         {
             int chapter = i;
@@ -118,7 +121,6 @@ public static class Scenes
             Add<Text>(item, "TimerText");
         }
         Add<Text>(main.chaptersHolder, "ComingSoon").text = "Coming soon";
-        main.transition = Child(main.transform, "Transition");
 
         GameObject scrollPrefab = GameObject.CreatePrefab("NativeAdScroll");
         scrollPrefab.AddComponent<SpriteRenderer>();
@@ -175,11 +177,12 @@ public static class Scenes
     static void BuildChapterScene(string sceneName)
     {
         EnsurePersistentObjects();
+        string script = chapterScripts.ContainsKey(sceneName) ? chapterScripts[sceneName] : sceneName;
         ChapterManager settings = ScriptableObject.CreateInstance<ChapterManager>();
-        settings.chapter_en = Resources.Load(sceneName + "_en") as TextAsset;
+        settings.chapter_en = Resources.Load(script + "_en") as TextAsset;
         foreach (string language in languages)
         {
-            typeof(ChapterManager).GetField("chapter_" + language).SetValue(settings, Resources.Load(sceneName + "_" + language) as TextAsset);
+            typeof(ChapterManager).GetField("chapter_" + language).SetValue(settings, Resources.Load(script + "_" + language) as TextAsset);
         }
         XmlDocument xml = new XmlDocument();
         xml.LoadXml(settings.chapter_en.text);

@@ -617,8 +617,7 @@ namespace UnityEngine
         /// <summary>Ends the running app: every object goes, time restarts and PlayerPrefs are read again.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in objects) go.destroyed = true;
-            objects.Clear();
+            foreach (GameObject go in objects.ToList()) DestroyNow(go);
             destroyQueue.Clear();
             coroutines.Clear();
             invokes.Clear();

@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GoogleMobileAds.Api;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Starts the game as the player would and drives it: one engine runs per process, so each start
+/// gives the statics the values a new process would have.
+/// </summary>
+public static class Game
+{
+    static Game()
+    {
+        Scenes.Register();
+    }
+
+    /// <summary>A new launch with no saved progress.</summary>
+    public static void Start(string scene = "MainScene")
+    {
+        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "storygame-tests", Guid.NewGuid().ToString()));
+        Restart(scene);
+    }
+
+    /// <summary>The app quits and starts again with what it saved.</summary>
+    public static void Restart(string scene = "MainScene")
+    {
+        Player.Reset();
+        GlobalVariables.lastUnlockedChapter = 1;
+        GlobalVariables.lastCompletedChapter = 0;
+        GlobalVariables.currentChapterSelected = -1;
+        GlobalVariables.removeAdsBought = false;
+        GlobalVariables.allowDualAd = false;
+        GlobalVariables._TestMode = false;
+        GlobalVariables.witchAlignment = 0;
+        GlobalVariables.numberOfChaptersDownloaded = 0;
+        GlobalVariables.selectUnlockedAnswerImmediately = false;
+        GlobalVariables.buildApkFromUnity = false;
+        GlobalVariables.holdClickToAnswer = false;
+        GlobalVariables.realBannerHeight = 0f;
+        MainScene.animateChapterUnlock = false;
+        StoryCharacter.deleteDressUpDueToResetProgress = false;
+        Calendar.animating = false;
+        NativeAdChapterController.ignoreTimeout = false;
+        AndroidJavaObject.scheduledNotifications.Clear();
+        Application.openedURLs.Clear();
+        AdNetwork.Reset();
+        SceneManager.LoadScene(scene);
+        Player.Frame();
+    }
+
+    /// <summary>Plays a chapter from the main scene, with the given script from tests/Chapters.</summary>
+    public static void PlayChapter(int chapter, string script = null)
+    {
+        Scenes.chapterScripts.Clear();
+        if (script != null)
+        {
+            Scenes.chapterScripts["Chapter0" + chapter] = "Trial/" + script;
+        }
+        WaitForPlayer();
+        Click("Chapter0" + chapter);
+        Player.RunUntil(() => StoryManager.Instance != null);
+        WaitForPlayer();
+    }
+
+    public static StoryManager Story { get { return StoryManager.Instance; } }
+
+    /// <summary>Runs frames until the screen has not changed for three simulated seconds.</summary>
+    public static void WaitForPlayer()
+    {
+        string last = null;
+        float still = 0f;
+        for (float t = 0f; t < 30f && still < 3f; t += Player.Step)
+        {
+            Player.Frame();
+            string now = string.Join("\n", Screen());
+            still = now == last ? still + Player.Step : 0f;
+            last = now;
+        }
+    }
+
+    /// <summary>Clicks the first active, interactable button of that name, as the player's tap.</summary>
+    public static void Click(string name)
+    {
+        Button button = All().Select(t => t.GetComponent<Button>()).FirstOrDefault(b => b != null && b.name == name && b.interactable && b.gameObject.activeInHierarchy);
+        if (button == null)
+        {
+            throw new InvalidOperationException("No button " + name + " on screen");
+        }
+        button.onClick.Invoke();
+    }
+
+    public static void Tap()
+    {
+        Click("ButtonTap");
+        WaitForPlayer();
+    }
+
+    /// <summary>Taps through lines until the text is on screen.</summary>
+    public static void TapUntil(string text, int taps = 30)
+    {
+        for (int i = 0; i < taps && !Shows(text); i++)
+        {
+            Tap();
+        }
+        if (!Shows(text))
+        {
+            throw new InvalidOperationException("Never shown: " + text + "\n" + string.Join("\n", Screen()));
+        }
+    }
+
+    /// <summary>Chooses the shown answer with that text.</summary>
+    public static void Choose(string answer)
+    {
+        Transform choice = All().First(t => t.GetComponent<ChoiceButton>() != null && t.gameObject.activeInHierarchy &&
+            t.GetComponentsText().Contains(answer));
+        choice.GetComponent<Button>().onClick.Invoke();
+        WaitForPlayer();
+    }
+
+    public static bool Shows(string text)
+    {
+        return Screen().Any(line => line.Contains(text));
+    }
+
+    /// <summary>The texts and sprites on screen: active objects, not under an animator whose state hides them.</summary>
+    public static List<string> Screen()
+    {
+        List<string> lines = new List<string>();
+        GameObject canvas = GameObject.Find("Canvas");
+        if (canvas != null)
+        {
+            Collect(canvas.transform, lines);
+        }
+        return lines;
+    }
+
+    static void Collect(Transform t, List<string> lines)
+    {
+        if (!t.gameObject.activeSelf || (t.GetComponent<Animator>() != null && t.GetComponent<Animator>().CurrentState().StartsWith("Hide")))
+        {
+            return;
+        }
+        TextMeshProUGUI tmp = t.GetComponent<TextMeshProUGUI>();
+        Image image = t.GetComponent<Image>();
+        if (tmp != null && tmp.enabled && tmp.text.Length > 0) lines.Add(tmp.text);
+        if (t.GetComponent<Text>() != null && t.GetComponent<Text>().text.Length > 0) lines.Add(t.GetComponent<Text>().text);
+        if (image != null && image.enabled && image.sprite != null) lines.Add("[" + image.sprite.name + "]");
+        foreach (Transform child in t) Collect(child, lines);
+    }
+
+    static string GetComponentsText(this Transform t)
+    {
+        List<string> lines = new List<string>();
+        Collect(t, lines);
+        return string.Join("\n", lines);
+    }
+
+    public static IEnumerable<Transform> All()
+    {
+        return new[] { "Canvas", "GlobalVariables" }.Select(GameObject.Find).Where(g => g != null).SelectMany(g => Hierarchy(g.transform));
+    }
+
+    static IEnumerable<Transform> Hierarchy(Transform t)
+    {
+        yield return t;
+        foreach (Transform child in t)
+        {
+            foreach (Transform d in Hierarchy(child)) yield return d;
+        }
+    }
+}
