@@ -132,7 +132,8 @@ public static class Scenes
         BuildNativeAdView(Add<NativeAdStatic>(canvas, "NativeAdPopupCard")).requestAdAtAwake = true;
     }
 
-    static T BuildNativeAdView<T>(T view) where T : NativeAdBase
+    /// <summary>A native ad view with its holders and asset objects, as the scenes have it.</summary>
+    public static T BuildNativeAdView<T>(T view) where T : NativeAdBase
     {
         Transform t = view.transform;
         t.gameObject.AddComponent<NativeAdFixer>();

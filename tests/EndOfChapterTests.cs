@@ -16,6 +16,16 @@ public class EndOfChapterTests
         Assert.NotNull(MainScene.Instance);
     }
 
+    /// <summary>The download runs in real time beside the frames.</summary>
+    static void RunWhileDownloading()
+    {
+        for (int i = 0; i < 100 && !PlayerPrefs.HasKey("DownloadedChapter3"); i++)
+        {
+            Thread.Sleep(20);
+            Player.Frame();
+        }
+    }
+
     static bool ChapterTwoLocked()
     {
         return MainScene.Instance.chaptersHolder.Find("Chapter02/Lock").gameObject.activeSelf;
@@ -76,7 +86,8 @@ public class EndOfChapterTests
         Game.Start();
         FinishShortChapter();
 
-        Assert.True(Player.RunUntil(() => PlayerPrefs.HasKey("DownloadedChapter3")));
+        RunWhileDownloading();
+        Assert.True(PlayerPrefs.HasKey("DownloadedChapter3"));
         Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "chapter03")));
         Assert.Equal(1, GlobalVariables.numberOfChaptersDownloaded);
     }
@@ -88,7 +99,7 @@ public class EndOfChapterTests
         AssetBundleManager.Instance.ChapterData["chapter03"] = new Uri(Path.Combine(Path.GetTempPath(), "no-such-bundle")).AbsoluteUri;
         FinishShortChapter();
 
-        Player.Run(5f);
+        RunWhileDownloading();
         Assert.False(PlayerPrefs.HasKey("DownloadedChapter3"));
         Assert.Equal(0, GlobalVariables.numberOfChaptersDownloaded);
     }
