@@ -1461,7 +1461,7 @@ public class StoryManager : MonoBehaviour
                 }
             }
             else
-                if (!temporaryActions.Contains("PhoneCall") && Calendar.animating)
+                if (!action.Contains("Calendar") && Calendar.animating)
             {
                 Calendar.animating = false;
             }
@@ -1492,7 +1492,7 @@ public class StoryManager : MonoBehaviour
                 {
                     if (temporaryActions != null)
                     {
-                        if (!temporaryActions.Contains("PhoneCall") && Calendar.animating)
+                        if (!action.Contains("Calendar") && Calendar.animating)
                         {
                             Calendar.animating = false;
                         }

@@ -314,15 +314,15 @@ public static class Scenes
         animator.AddEvent("neutral", 0.5f, story.FinishWaitForEmotion);
         Inactive(Child(animator.transform, "Silhouette")).AddComponent<Image>().sprite = Placeholder(actor + "Silhouette");
         character.outfitImage = Add<Image>(body, "Outfit");
-        character.outfits = outfits.Select(o => Placeholder(actor + "Outfit" + o)).ToArray();
+        character.outfits = outfits.Select(Placeholder).ToArray();
         character.outfitImage.sprite = character.outfits[0];
         character.hairImage = Add<Image>(body, "Hair");
-        character.hairstyles = hairstyles.Select(h => Placeholder(actor + "Hair" + h)).ToArray();
+        character.hairstyles = hairstyles.Select(Placeholder).ToArray();
         character.hairImage.sprite = character.hairstyles[0];
         character.outfitsHolder = Child(body, "Outfits").transform;
         character.hairstylesHolder = Child(body, "Hairstyles").transform;
-        foreach (string outfit in outfits) Inactive(Child(character.outfitsHolder, outfit)).AddComponent<Image>().sprite = Placeholder(actor + "Outfit" + outfit);
-        foreach (string hair in hairstyles) Inactive(Child(character.hairstylesHolder, hair)).AddComponent<Image>().sprite = Placeholder(actor + "Hair" + hair);
+        foreach (string outfit in outfits) Inactive(Child(character.outfitsHolder, outfit)).AddComponent<Image>().sprite = Placeholder(outfit);
+        foreach (string hair in hairstyles) Inactive(Child(character.hairstylesHolder, hair)).AddComponent<Image>().sprite = Placeholder(hair);
         character.glasses = Child(body, "Glasses");
         character.glasses.AddComponent<Image>().sprite = Placeholder(actor + "Glasses");
     }
