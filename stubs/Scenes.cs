@@ -430,4 +430,102 @@ public static class Scenes
         GameObject inputField = Add<TMP_InputField>(body, "InputField").gameObject;
         Add<TextMeshProUGUI>(AddButton(body, "ButtonOK", () => story.PlayerNameChanged(inputField)).transform, "TextOK").text = "OK";
     }
+
+    // What the player sees and taps, for the console host and the tests.
+
+    /// <summary>Runs frames until the screen has not changed for three simulated seconds.</summary>
+    public static void WaitForPlayer()
+    {
+        string last = null;
+        float still = 0f;
+        for (float t = 0f; t < 30f && still < 3f; t += Player.Step)
+        {
+            Player.Frame();
+            string now = string.Join("\n", Screen());
+            still = now == last ? still + Player.Step : 0f;
+            last = now;
+        }
+    }
+
+    /// <summary>What the player sees: texts and sprites of active objects that no animator's Hide state hides, a character's sprites on one line, answers numbered.</summary>
+    public static List<string> Screen()
+    {
+        List<string> lines = new List<string>();
+        answersOnScreen = new List<Transform>();
+        foreach (Transform root in Roots())
+        {
+            Collect(root, lines);
+        }
+        return lines;
+    }
+
+    /// <summary>The answers Screen numbered, in its order.</summary>
+    public static List<Transform> answersOnScreen = new List<Transform>();
+
+    static IEnumerable<Transform> Roots()
+    {
+        GameObject canvas = GameObject.Find("Canvas");
+        return canvas == null ? new Transform[0] : new[] { canvas.transform };
+    }
+
+    static void Collect(Transform t, List<string> lines)
+    {
+        if (!t.gameObject.activeSelf) return;
+        Animator animator = t.GetComponent<Animator>();
+        if (animator != null && animator.CurrentState().StartsWith("Hide")) return;
+        if (t.GetComponent<ChoiceButton>() != null && ChoicesShown(t))
+        {
+            answersOnScreen.Add(t);
+            int number = answersOnScreen.Count;
+            List<string> answer = new List<string>();
+            foreach (Transform child in t) Collect(child, answer);
+            lines.Add("  " + number + ") " + string.Join(" ", answer));
+            return;
+        }
+        string text = t.GetComponent<TextMeshProUGUI>() != null && t.GetComponent<TextMeshProUGUI>().enabled ? t.GetComponent<TextMeshProUGUI>().text :
+            t.GetComponent<Text>() != null ? t.GetComponent<Text>().text : string.Empty;
+        Image image = t.GetComponent<Image>();
+        if (image != null && image.enabled && image.sprite != null) text = "[" + image.sprite.name + "]";
+        if (image != null && lines.Count > 0 && lines[lines.Count - 1].StartsWith("[") && text.Length > 0)
+        {
+            lines[lines.Count - 1] += " " + text;
+        }
+        else if (text.Length > 0)
+        {
+            lines.Add(text);
+        }
+        // Answers are listed in the order of the script: the hierarchy holds them reversed.
+        IEnumerable<Transform> children = t.Cast<Transform>();
+        if (t.name == "TextChoices") children = children.Reverse();
+        foreach (Transform child in children) Collect(child, lines);
+    }
+
+    static bool ChoicesShown(Transform answer)
+    {
+        for (Transform t = answer; t != null; t = t.parent)
+        {
+            if (t.GetComponent<Animator>() != null && t.GetComponent<Animator>().CurrentState() == "ShowChoices") return true;
+        }
+        return false;
+    }
+
+    static List<Button> Buttons(string name)
+    {
+        return Roots().SelectMany(r => Hierarchy(r)).Select(t => t.GetComponent<Button>())
+            .Where(b => b != null && b.name == name && b.interactable && b.gameObject.activeInHierarchy).ToList();
+    }
+
+    static IEnumerable<Transform> Hierarchy(Transform t)
+    {
+        yield return t;
+        foreach (Transform child in t.Cast<Transform>().ToList()) foreach (Transform d in Hierarchy(child)) yield return d;
+    }
+
+    /// <summary>Taps the first shown, interactable button of that name; false when there is none.</summary>
+    public static bool Click(string name)
+    {
+        Button button = Buttons(name).FirstOrDefault();
+        if (button != null) button.onClick.Invoke();
+        return button != null;
+    }
 }

@@ -71,29 +71,18 @@ public static class Game
 
     public static StoryManager Story { get { return StoryManager.Instance; } }
 
-    /// <summary>Runs frames until the screen has not changed for three simulated seconds.</summary>
     public static void WaitForPlayer()
     {
-        string last = null;
-        float still = 0f;
-        for (float t = 0f; t < 30f && still < 3f; t += Player.Step)
-        {
-            Player.Frame();
-            string now = string.Join("\n", Screen());
-            still = now == last ? still + Player.Step : 0f;
-            last = now;
-        }
+        Scenes.WaitForPlayer();
     }
 
-    /// <summary>Clicks the first active, interactable button of that name, as the player's tap.</summary>
+    /// <summary>Taps the button of that name, as the player would.</summary>
     public static void Click(string name)
     {
-        Button button = All().Select(t => t.GetComponent<Button>()).FirstOrDefault(b => b != null && b.name == name && b.interactable && b.gameObject.activeInHierarchy);
-        if (button == null)
+        if (!Scenes.Click(name))
         {
-            throw new InvalidOperationException("No button " + name + " on screen");
+            throw new InvalidOperationException("No button " + name + " on screen\n" + string.Join("\n", Screen()));
         }
-        button.onClick.Invoke();
     }
 
     public static void Tap()
@@ -118,9 +107,9 @@ public static class Game
     /// <summary>Chooses the shown answer with that text.</summary>
     public static void Choose(string answer)
     {
-        Transform choice = All().First(t => t.GetComponent<ChoiceButton>() != null && t.gameObject.activeInHierarchy &&
-            t.GetComponentsText().Contains(answer));
-        choice.GetComponent<Button>().onClick.Invoke();
+        string line = Screen().First(l => l.StartsWith("  ") && l.Contains(answer));
+        int number = int.Parse(line.Trim().Split(')')[0]);
+        Scenes.answersOnScreen[number - 1].GetComponent<Button>().onClick.Invoke();
         WaitForPlayer();
     }
 
@@ -129,37 +118,9 @@ public static class Game
         return Screen().Any(line => line.Contains(text));
     }
 
-    /// <summary>The texts and sprites on screen: active objects, not under an animator whose state hides them.</summary>
     public static List<string> Screen()
     {
-        List<string> lines = new List<string>();
-        GameObject canvas = GameObject.Find("Canvas");
-        if (canvas != null)
-        {
-            Collect(canvas.transform, lines);
-        }
-        return lines;
-    }
-
-    static void Collect(Transform t, List<string> lines)
-    {
-        if (!t.gameObject.activeSelf || (t.GetComponent<Animator>() != null && t.GetComponent<Animator>().CurrentState().StartsWith("Hide")))
-        {
-            return;
-        }
-        TextMeshProUGUI tmp = t.GetComponent<TextMeshProUGUI>();
-        Image image = t.GetComponent<Image>();
-        if (tmp != null && tmp.enabled && tmp.text.Length > 0) lines.Add(tmp.text);
-        if (t.GetComponent<Text>() != null && t.GetComponent<Text>().text.Length > 0) lines.Add(t.GetComponent<Text>().text);
-        if (image != null && image.enabled && image.sprite != null) lines.Add("[" + image.sprite.name + "]");
-        foreach (Transform child in t) Collect(child, lines);
-    }
-
-    static string GetComponentsText(this Transform t)
-    {
-        List<string> lines = new List<string>();
-        Collect(t, lines);
-        return string.Join("\n", lines);
+        return Scenes.Screen();
     }
 
     public static IEnumerable<Transform> All()
