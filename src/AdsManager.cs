@@ -55,12 +55,17 @@ public class AdsManager : MonoBehaviour
         {
             bannerView = new BannerView(bannerAdMobId, AdSize.SmartBanner, AdPosition.Top);
             bannerView.OnAdLoaded += HandleBannerLoaded;
-            bannerView.LoadAd(new AdRequest.Builder().Build());
         }
-        else if (bannerShowing)
+
+        // A banner that never loaded is requested again.
+        if (bannerShowing)
         {
             bannerView.Show();
             HandleBannerLoaded(bannerView, EventArgs.Empty);
+        }
+        else
+        {
+            bannerView.LoadAd(new AdRequest.Builder().Build());
         }
     }
 
