@@ -79,7 +79,6 @@ namespace GoogleMobileAds.Api
         private readonly Texture2D icon, adChoicesLogo;
         private readonly List<Texture2D> images;
         public List<GameObject> registered = new List<GameObject>();
-        public bool destroyed;
 
         public UnifiedNativeAd(string headline, string callToAction, Texture2D icon, Texture2D adChoicesLogo, List<Texture2D> images)
         {
@@ -103,7 +102,7 @@ namespace GoogleMobileAds.Api
             return count;
         }
 
-        public void Destroy() { destroyed = true; }
+        public void Destroy() { }
 
         private bool Register(GameObject go)
         {
@@ -137,7 +136,7 @@ namespace GoogleMobileAds.Api
         }
     }
 
-    public enum AdPosition { Top, Bottom }
+    public enum AdPosition { Top }
 
     public class AdSize
     {
@@ -148,7 +147,6 @@ namespace GoogleMobileAds.Api
     {
         private readonly string adUnitId;
         private float height;
-        public bool showing;
         public event EventHandler<EventArgs> OnAdLoaded;
         public event EventHandler<AdFailedToLoadEventArgs> OnAdFailedToLoad;
 
@@ -158,11 +156,11 @@ namespace GoogleMobileAds.Api
         public void LoadAd(AdRequest request)
         {
             AdNetwork.Answer(AdNetwork.bannerAnswers, adUnitId,
-                answer => { height = (float)answer; showing = true; OnAdLoaded?.Invoke(this, EventArgs.Empty); },
+                answer => { height = (float)answer; OnAdLoaded?.Invoke(this, EventArgs.Empty); },
                 message => OnAdFailedToLoad?.Invoke(this, new AdFailedToLoadEventArgs { Message = message }));
         }
 
-        public void Show() { showing = true; }
+        public void Show() { }
         public float GetHeightInPixels() { return height; }
     }
 

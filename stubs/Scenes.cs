@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using GoogleMobileAds.Api;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

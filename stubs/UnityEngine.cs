@@ -230,7 +230,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
     }
 
@@ -268,7 +267,6 @@ namespace UnityEngine
         internal object waitingFor;
         internal float resumeAt;
         internal int startFrame;
-        internal bool done;
     }
 
     public class WaitForSeconds
@@ -309,7 +307,6 @@ namespace UnityEngine
             });
         }
 
-        public bool isDone { get { return task.IsCompleted; } }
         public override bool keepWaiting { get { return !task.IsCompleted; } }
     }
 
@@ -332,7 +329,6 @@ namespace UnityEngine
         public static Vector3 one { get { return new Vector3(1, 1, 1); } }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 
     public static class Mathf
@@ -476,7 +472,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { Values.Remove(key); }
-        public static void DeleteAll() { Values.Clear(); }
         public static void SetInt(string key, int value) { Values[key] = value.ToString(); }
         public static void SetString(string key, string value) { Values[key] = value; }
         public static int GetInt(string key, int defaultValue = 0) { string v; return Values.TryGetValue(key, out v) && int.TryParse(v, out int i) ? i : defaultValue; }
@@ -535,7 +530,6 @@ namespace UnityEngine
     public class SpriteRenderer : Component
     {
         internal bool visible;
-        public bool isVisible { get { return visible; } }
     }
 
     /// <summary>Keeps the state played per layer and plays the animation events the scene gives a state.</summary>
@@ -575,7 +569,6 @@ namespace UnityEngine
         public void CrossFade(string stateName, float transitionDuration) { Play(stateName, 0, 0f); }
         public void Update(float deltaTime) { }
         public void SetInteger(string name, int value) { integers[name] = value; }
-        public int GetInteger(string name) { int v; return integers.TryGetValue(name, out v) ? v : 0; }
         public void SetLayerWeight(int layerIndex, float weight) { }
     }
 
@@ -674,7 +667,6 @@ namespace UnityEngine
                 if (c.startFrame == frameCount) continue;
                 if (c.waitingFor is WaitForSeconds && Time.time < c.resumeAt) continue;
                 if (c.waitingFor is CustomYieldInstruction && ((CustomYieldInstruction)c.waitingFor).keepWaiting) continue;
-                if (c.waitingFor is Coroutine && !((Coroutine)c.waitingFor).done) continue;
                 Advance(c);
             }
             foreach (Animator a in objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<Animator>()).ToList())
@@ -787,7 +779,6 @@ namespace UnityEngine
         {
             if (!c.routine.MoveNext())
             {
-                c.done = true;
                 coroutines.Remove(c);
                 return;
             }
@@ -863,7 +854,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction a in listeners.ToList()) a(); }
 
         /// <summary>A prefab copy's listeners call the copy's components.</summary>
