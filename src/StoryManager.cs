@@ -809,6 +809,11 @@ public class StoryManager : MonoBehaviour
                 currentChoicesItem.lockedTypeValue = tempStoryItem.Attributes["lockedType"].Value.Split('#').Length > 1 ? 
                     tempStoryItem.Attributes["lockedType"].Value.Split('#')[1] : string.Empty;
             }
+            else
+            {
+                currentChoicesItem.lockedType = "free";
+                currentChoicesItem.lockedTypeValue = string.Empty;
+            }
 
             temporaryLineForVariousPurposes = question;
             ShowNextLine(question);

@@ -75,6 +75,24 @@ public class ChoiceTests
     }
 
     [Fact]
+    public void UntimedQuestionAfterATimedOneWaitsForItsAnswer()
+    {
+        Game.Start();
+        Game.PlayChapter(1, "Choices");
+        Game.TapUntil("[Dog]");
+        Game.Choose("[Dog]");
+        Game.TapUntil("Right");
+        Game.Choose("Right");
+        Game.TapUntil("Back right");
+
+        Player.Run(7f);
+
+        Assert.True(Game.Shows("Back right"));
+        Assert.True(Game.Shows("Further left"));
+        Assert.Equal(new[] { "WentRight" }, Game.Story.listOfConditionsCurrentChapter);
+    }
+
+    [Fact]
     public void AnAnswerIsChosenOnceEvenWhenTwoAreClicked()
     {
         Game.Start();
@@ -151,6 +169,8 @@ public class ChoiceTests
         Game.Choose("[Dog]");
         Game.TapUntil("Right");
         Game.Choose("Right");
+        Game.TapUntil("Back right");
+        Game.Choose("Back right");
         Game.TapUntil("The blue one");
 
         Assert.True(Game.Shows("[Dress2Thumb]"));
