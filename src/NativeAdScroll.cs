@@ -244,7 +244,6 @@ public class NativeAdScroll : NativeAdBase
 
 	public void ShowCrosspromoNativeAd()
 	{
-		adAnalysisOk = false;	
 		if (hasDualAd)
 		{
 			admobNativeAdHolder.SetActive(false);

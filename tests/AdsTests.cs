@@ -210,6 +210,21 @@ public class AdsTests
     }
 
     [Fact]
+    public void ChapterListShowsTheAdThatArrivedBeforeItWasRevealed()
+    {
+        StartMainScene();
+        AdNetwork.nativeAnswers.Enqueue(new UnifiedNativeAd("Harbor Tours", "Book now", new Texture2D(1, 1), new Texture2D(1, 1), new List<Texture2D> { new Texture2D(1, 1) }));
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainScene");
+        Player.Run(3f);
+
+        NativeAdScroll view = MainScene.Instance.chaptersHolder.Find("NativeAdScroll").GetComponent<NativeAdScroll>();
+        Assert.True(MainScene.Instance.chaptersHolder.gameObject.activeSelf);
+        Assert.Equal("admob", Showing(view));
+        Assert.Equal("Harbor Tours", view.titleText.GetComponent<Text>().text);
+        Assert.Equal("Book now", view.callToActionText.GetComponent<Text>().text);
+    }
+
+    [Fact]
     public void IgnoredTimeoutLeavesTheListHiddenOnce()
     {
         StartMainScene();
