@@ -3,7 +3,8 @@
 // screen and passes on the player's taps, one line of standard input per action:
 //   a chapter number in the main scene, Enter to tap, an answer's number, h for the home button,
 //   y/n in a dialog, a name in the name popup, Enter for the selfie shutter or a message's OK, q to quit.
-// --test-mode sends EnableTestMode to GlobalVariables, as the host's SendMessage would.
+// --test-mode sends EnableTestMode and --disable-log sends DisableLog to GlobalVariables, as the
+// host's SendMessage would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,10 @@ static class Program
         Scenes.Register();
         SceneManager.LoadScene("MainScene");
         Player.Frame();
+        if (args.Contains("--disable-log"))
+        {
+            GameObject.Find("GlobalVariables").SendMessage("DisableLog");
+        }
         if (args.Contains("--test-mode"))
         {
             GameObject.Find("GlobalVariables").SendMessage("EnableTestMode");
