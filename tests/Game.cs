@@ -37,6 +37,7 @@ public static class Game
         GlobalVariables.removeAdsBought = false;
         GlobalVariables.allowDualAd = false;
         GlobalVariables._TestMode = false;
+        Debug.logger.logEnabled = true;
         GlobalVariables.witchAlignment = 0;
         GlobalVariables.numberOfChaptersDownloaded = 0;
         GlobalVariables.selectUnlockedAnswerImmediately = false;

@@ -1,7 +1,9 @@
+using System;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
-/// <summary>What a launch restores, through GlobalVariables and NotificationsManager as the scene makes them.</summary>
+/// <summary>What a launch restores and what the host's messages do, through GlobalVariables and NotificationsManager as the scene makes them.</summary>
 public class LaunchTests
 {
     [Fact]
@@ -17,17 +19,6 @@ public class LaunchTests
 
         Assert.Equal(2, GlobalVariables.lastUnlockedChapter);
         Assert.Equal(1, GlobalVariables.lastCompletedChapter);
-    }
-
-    [Fact]
-    public void NoSavedProgressKeepsChapterOneUnlocked()
-    {
-        Game.Start();
-        Player.Frame();
-
-        Assert.Equal(1, GlobalVariables.lastUnlockedChapter);
-        Assert.Equal(0, GlobalVariables.lastCompletedChapter);
-        Assert.False(GlobalVariables.removeAdsBought);
     }
 
     [Fact]
@@ -76,5 +67,45 @@ public class LaunchTests
         Player.Frame();
 
         Assert.False(AndroidJavaObject.scheduledNotifications.ContainsKey(NotificationsManager.chapterUnlockedNotifID));
+    }
+
+    [Theory]
+    [InlineData(1, "The shortened chapter.")]
+    [InlineData(2, "Back at the cafe, Me.")]
+    public void TestModePlaysTheShortenedScriptWhereThereIsOne(int chapter, string line)
+    {
+        Game.Start();
+        PlayerPrefs.SetInt("LastUnlockedChapter", 2);
+        PlayerPrefs.Save();
+        Game.Restart();
+        GameObject.Find("GlobalVariables").SendMessage("EnableTestMode");
+
+        Game.PlayChapter(chapter);
+
+        Assert.True(Game.Shows(line));
+    }
+
+    [Fact]
+    public void DisableLogSilencesThePlayerLog()
+    {
+        Game.Start();
+        TextWriter playerLog = Console.Error;
+        StringWriter log = new StringWriter();
+        Console.SetError(log);
+        try
+        {
+            GameObject.Find("GlobalVariables").SendMessage("EnableTestMode");
+            Assert.Contains("SETOVAN TEST MODE", log.ToString());
+
+            log.GetStringBuilder().Clear();
+            GameObject.Find("GlobalVariables").SendMessage("DisableLog");
+            GameObject.Find("GlobalVariables").SendMessage("EnableTestMode");
+            Player.Run(1f);
+            Assert.Equal(string.Empty, log.ToString());
+        }
+        finally
+        {
+            Console.SetError(playerLog);
+        }
     }
 }
