@@ -26,7 +26,16 @@ public class ChapterTests
 
         Assert.Equal(2, GlobalVariables.lastUnlockedChapter);
         Assert.Equal(1, GlobalVariables.lastCompletedChapter);
-        Assert.False(GameObject.Find("Canvas").transform.Find("MainScene/ChapterList/Chapter02/Lock").gameObject.activeSelf);
+        Transform chapterTwoLock = MainScene.Instance.chaptersHolder.Find("Chapter02/Lock");
+        Assert.Equal("Unlock", chapterTwoLock.GetComponent<Animator>().CurrentState());
+        Assert.False(chapterTwoLock.gameObject.activeSelf);
+
+        // The unlock plays once: a new start shows the chapter open without it.
+        Game.Restart();
+        Game.WaitForPlayer();
+        chapterTwoLock = MainScene.Instance.chaptersHolder.Find("Chapter02/Lock");
+        Assert.Equal(string.Empty, chapterTwoLock.GetComponent<Animator>().CurrentState());
+        Assert.False(chapterTwoLock.gameObject.activeSelf);
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public class EndOfChapterTests
     static void FinishShortChapter()
     {
         Game.PlayChapter(1, "Short");
-        Assert.True(Game.Shows("The only line."));
+        Game.TapUntil("The last line.");
         Game.Tap();
         Game.WaitForPlayer();
         Assert.NotNull(MainScene.Instance);
@@ -55,29 +55,13 @@ public class EndOfChapterTests
     }
 
     [Fact]
-    public void WithoutAWaitTheNextChapterUnlocksAtOnceAndItsUnlockPlaysOnce()
-    {
-        Game.Start();
-        TimerTickChapters.Instance.totalTimesInSeconds.Clear();
-        FinishShortChapter();
-
-        Assert.Equal(2, GlobalVariables.lastUnlockedChapter);
-        Assert.Equal("Unlock", MainScene.Instance.chaptersHolder.Find("Chapter02/Lock").GetComponent<Animator>().CurrentState());
-        Assert.False(ChapterTwoLocked());
-
-        Game.Restart();
-        Game.WaitForPlayer();
-        Assert.Equal(string.Empty, MainScene.Instance.chaptersHolder.Find("Chapter02/Lock").GetComponent<Animator>().CurrentState());
-        Assert.False(ChapterTwoLocked());
-    }
-
-    [Fact]
     public void ReplayingAChapterStartsItFromTheBeginning()
     {
         Game.Start();
         FinishShortChapter();
         Game.PlayChapter(1, "Short");
-        Assert.True(Game.Shows("The only line."));
+        Assert.True(Game.Shows("The first line."));
+        Assert.False(Game.Shows("The last line."));
     }
 
     [Fact]
@@ -114,6 +98,7 @@ public class EndOfChapterTests
         GlobalVariables.naratorHasNoCharacter = false;
         GlobalVariables.characterTypeIsAnima2D = true;
         GlobalVariables.thumbsForClothesAndHair = true;
+        Game.TapUntil("The last line.");
         Game.Tap();
 
         Assert.True(GlobalVariables.pingPongCharacterPositions);
