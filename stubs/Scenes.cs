@@ -26,6 +26,9 @@ public static class Scenes
         { "chapter03", new Uri(Path.Combine(AppContext.BaseDirectory, "Resources", "Bundles", "chapter03")).AbsoluteUri }
     };
 
+    /// <summary>Settings: the chapter scenes whose characters are Anima2D rigs, dressed by showing outfit and hair objects.</summary>
+    public static HashSet<string> anima2DChapters = new HashSet<string>();
+
     /// <summary>Settings: the script each chapter scene reads from Resources/, by scene, when it is not the scene's name.</summary>
     public static Dictionary<string, string> chapterScripts = new Dictionary<string, string>();
 
@@ -180,6 +183,7 @@ public static class Scenes
         string script = chapterScripts.ContainsKey(sceneName) ? chapterScripts[sceneName] : sceneName;
         ChapterManager settings = ScriptableObject.CreateInstance<ChapterManager>();
         settings.chapter_en = Resources.Load(script + "_en") as TextAsset;
+        settings.characterTypeIsAnima2D = anima2DChapters.Contains(sceneName);
         foreach (string language in languages)
         {
             typeof(ChapterManager).GetField("chapter_" + language).SetValue(settings, Resources.Load(script + "_" + language) as TextAsset);
@@ -336,7 +340,9 @@ public static class Scenes
         Transform holder = Child(animator.transform, "PhoneHolder/TextHolder/CharacterThumbAndNameHolder").transform;
         Add<TextMeshProUGUI>(holder, "Name");
         Add<Image>(holder, "ThumbMask/CharacterThumb");
-        Add<Image>(holder, "ThumbMask/CharacterThumbHidden").enabled = false;
+        Image hiddenThumb = Add<Image>(holder, "ThumbMask/CharacterThumbHidden");
+        hiddenThumb.sprite = Placeholder("HiddenThumb");
+        hiddenThumb.enabled = false;
         if (phone == "SMS")
         {
             Add<TextMeshProUGUI>(animator.transform, "PhoneHolder/IncomingMessageHolder/SMSBackground/Text");

@@ -75,7 +75,7 @@ public class ActionTests
         Assert.Equal("Me", Phone<TextMeshProUGUI>("SMS", "TextHolder/CharacterThumbAndNameHolder/Name").text);
         Assert.Equal("MeThumb", Phone<Image>("SMS", "TextHolder/CharacterThumbAndNameHolder/ThumbMask/CharacterThumb").sprite.name);
         Game.TapUntil("Unknown number.");
-        Assert.True(Phone<Image>("SMS", "TextHolder/CharacterThumbAndNameHolder/ThumbMask/CharacterThumbHidden").enabled);
+        Assert.True(Game.Shows("[HiddenThumb]"));
         Game.TapUntil("Phone away.");
         Assert.False(Character("SMS").gameObject.activeInHierarchy);
         Game.TapUntil("I text first.");
@@ -222,6 +222,33 @@ public class ActionTests
         Assert.True(Game.Shows("[Dance]"));
         Assert.True(Game.Shows("[Dress2]"));
         Assert.False(Game.Shows("[MeGlasses]"));
+    }
+
+    [Fact]
+    public void Anima2DCharactersShowOnlyTheNamedOutfitAndAResumeShowsItAgain()
+    {
+        Game.Start();
+        Scenes.anima2DChapters.Add("Chapter01");
+        try
+        {
+            Game.PlayChapter(1, "Resume");
+            Game.TapUntil("Still dressed up.");
+            Assert.Equal(new[] { "Dress2" }, ShownOutfits());
+
+            Game.Restart();
+            Game.PlayChapter(1, "Resume");
+            Assert.True(Game.Shows("Still dressed up."));
+            Assert.Equal(new[] { "Dress2" }, ShownOutfits());
+        }
+        finally
+        {
+            Scenes.anima2DChapters.Clear();
+        }
+    }
+
+    static string[] ShownOutfits()
+    {
+        return Character("Me").Find("AnimationHolder/Body/Outfits").Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name).ToArray();
     }
 
     [Fact]
