@@ -10,7 +10,6 @@ namespace GoogleMobileAds.Api
     /// <summary>Stand-in only: what the next requests are answered with.</summary>
     public static class AdNetwork
     {
-        public static float answerDelay = 0.2f;
         public static Queue<object> nativeAnswers = new Queue<object>();
         public static Queue<object> bannerAnswers = new Queue<object>();
         public static Queue<object> rewardedAnswers = new Queue<object>();
@@ -31,7 +30,7 @@ namespace GoogleMobileAds.Api
             requestedAdUnits.Add(adUnitId);
             object answer = answers.Count > 0 ? answers.Dequeue() : "No fill";
             GameObject timer = new GameObject("AdNetworkAnswer");
-            timer.AddComponent<AnswerLater>().Set(answerDelay, () =>
+            timer.AddComponent<AnswerLater>().Set(0.2f, () =>
             {
                 if (answer is string) failed((string)answer); else loaded(answer);
             });
@@ -148,7 +147,6 @@ namespace GoogleMobileAds.Api
         private readonly string adUnitId;
         private float height;
         public event EventHandler<EventArgs> OnAdLoaded;
-        public event EventHandler<AdFailedToLoadEventArgs> OnAdFailedToLoad;
 
         public BannerView(string adUnitId, AdSize adSize, AdPosition position) { this.adUnitId = adUnitId; }
 
@@ -157,7 +155,7 @@ namespace GoogleMobileAds.Api
         {
             AdNetwork.Answer(AdNetwork.bannerAnswers, adUnitId,
                 answer => { height = (float)answer; OnAdLoaded?.Invoke(this, EventArgs.Empty); },
-                message => OnAdFailedToLoad?.Invoke(this, new AdFailedToLoadEventArgs { Message = message }));
+                message => { });
         }
 
         public void Show() { }
@@ -166,15 +164,12 @@ namespace GoogleMobileAds.Api
 
     public class Reward : EventArgs
     {
-        public string Type;
-        public double Amount;
     }
 
     public class RewardBasedVideoAd
     {
         public static RewardBasedVideoAd Instance { get; internal set; } = new RewardBasedVideoAd();
         private Reward loaded;
-        public event EventHandler<EventArgs> OnAdLoaded;
         public event EventHandler<Reward> OnAdRewarded;
         public event EventHandler<EventArgs> OnAdClosed;
 
@@ -182,7 +177,7 @@ namespace GoogleMobileAds.Api
         public void LoadAd(AdRequest request, string adUnitId)
         {
             AdNetwork.Answer(AdNetwork.rewardedAnswers, adUnitId,
-                answer => { loaded = (Reward)answer; OnAdLoaded?.Invoke(this, EventArgs.Empty); },
+                answer => { loaded = (Reward)answer; },
                 message => { });
         }
 

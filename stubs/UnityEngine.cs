@@ -536,7 +536,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, string> states = new Dictionary<int, string>();
-        private readonly Dictionary<string, int> integers = new Dictionary<string, int>();
         internal Dictionary<string, List<KeyValuePair<float, Action>>> events = new Dictionary<string, List<KeyValuePair<float, Action>>>();
         internal List<Player.Invocation> pending = new List<Player.Invocation>();
 
@@ -568,7 +567,7 @@ namespace UnityEngine
 
         public void CrossFade(string stateName, float transitionDuration) { Play(stateName, 0, 0f); }
         public void Update(float deltaTime) { }
-        public void SetInteger(string name, int value) { integers[name] = value; }
+        public void SetInteger(string name, int value) { }
         public void SetLayerWeight(int layerIndex, float weight) { }
     }
 

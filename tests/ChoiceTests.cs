@@ -145,7 +145,7 @@ public class ChoiceTests
         ClickAnswer("Secret path");
         Game.WaitForPlayer();
         Assert.True(Game.Shows("Would you like to watch a video and unlock this choice?"));
-        AdNetwork.rewardedAnswers.Enqueue(new Reward { Type = "unlock", Amount = 1 });
+        AdNetwork.rewardedAnswers.Enqueue(new Reward());
         Game.Click("ButtonYES");
         Game.WaitForPlayer();
         Assert.True(Game.Shows("Video not available"));
