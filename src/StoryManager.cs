@@ -1497,7 +1497,7 @@ public class StoryManager : MonoBehaviour
                 {
                     if (temporaryActions != null)
                     {
-                        if (!action.Contains("Calendar") && Calendar.animating)
+                        if (!temporaryActions.Contains("PhoneCall") && Calendar.animating)
                         {
                             Calendar.animating = false;
                         }
