@@ -82,7 +82,14 @@ public class ChoiceButton : MonoBehaviour
     {
         fillImage.enabled = !dressUpThumbnails;
         fillImageDressUp.enabled = dressUpThumbnails;
-        (dressUpThumbnails ? fillImageDressUp : fillImage).fillAmount = 0f;
+        if (dressUpThumbnails)
+        {
+            fillImageDressUp.fillAmount = 0f;
+        }
+        else
+        {
+            fillImage.fillAmount = 0f;
+        }
     }
 
     void ShowLock()

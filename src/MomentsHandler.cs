@@ -37,18 +37,19 @@ public class MomentsHandler : MonoBehaviour
     {
         activeStaticMoments = LoadList("ActiveStaticMoments");
         activeAnimatedMoments = LoadList("ActiveAnimatedMoments");
-        foreach (string moment in activeStaticMoments)
+        for (int i = 0; i < activeStaticMoments.Count; i++)
         {
-            transform.Find("StaticMoments/" + moment).gameObject.SetActive(true);
+            transform.Find("StaticMoments/" + activeStaticMoments[i]).gameObject.SetActive(true);
         }
-        foreach (string moment in activeAnimatedMoments)
+        for (int i = 0; i < activeAnimatedMoments.Count; i++)
         {
-            transform.Find("AnimatedMoments/" + moment).gameObject.SetActive(true);
+            transform.Find("AnimatedMoments/" + activeAnimatedMoments[i]).gameObject.SetActive(true);
         }
         // Saved as "moment_state" entries.
-        foreach (string momentState in LoadList("AnimatedMomentStates"))
+        List<string> savedStates = LoadList("AnimatedMomentStates");
+        for (int i = 0; i < savedStates.Count; i++)
         {
-            string[] pair = momentState.Split('_');
+            string[] pair = savedStates[i].Split('_');
             animatedMomentStates[pair[0]] = pair[1];
             transform.Find("AnimatedMoments/" + pair[0]).GetComponent<Animator>().Play(pair[1], 0, 0f);
         }
@@ -93,9 +94,10 @@ public class MomentsHandler : MonoBehaviour
     public void SaveState_AnimatedMoments()
     {
         List<string> states = new List<string>();
-        foreach (KeyValuePair<string, string> momentState in animatedMomentStates)
+        List<string> moments = new List<string>(animatedMomentStates.Keys);
+        for (int i = 0; i < moments.Count; i++)
         {
-            states.Add(momentState.Key + "_" + momentState.Value);
+            states.Add(moments[i] + "_" + animatedMomentStates[moments[i]]);
         }
         SaveList("AnimatedMomentStates", states);
     }

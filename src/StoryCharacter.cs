@@ -91,7 +91,7 @@ public class StoryCharacter : MonoBehaviour
     public void SetupOutfitForCharacter_simple2D(string outfitName)
     {
         // An unknown name gives -1, which changes nothing.
-        SetupOutfitForCharacter_simple2D(System.Array.FindIndex(outfits, s => s.name.Equals(outfitName)));
+        SetupOutfitForCharacter_simple2D(IndexOfSprite(outfits, outfitName));
     }
 
     public void SetupHairForCharacter_simple2D(int index)
@@ -105,7 +105,7 @@ public class StoryCharacter : MonoBehaviour
 
     public void SetupHairForCharacter_simple2D(string hairName)
     {
-        SetupHairForCharacter_simple2D(System.Array.FindIndex(hairstyles, s => s.name.Equals(hairName)));
+        SetupHairForCharacter_simple2D(IndexOfSprite(hairstyles, hairName));
     }
 
     public void ToggleGlasses(bool glassesOn)
@@ -120,6 +120,18 @@ public class StoryCharacter : MonoBehaviour
             PlayerPrefs.SetInt("GlassesOff_" + name, 1);
         }
         PlayerPrefs.Save();
+    }
+
+    int IndexOfSprite(Sprite[] sprites, string spriteName)
+    {
+        for (int i = 0; i < sprites.Length; i++)
+        {
+            if (sprites[i].name.Equals(spriteName))
+            {
+                return i;
+            }
+        }
+        return -1;
     }
 
     void ShowOnly(Transform holder, string childName)
