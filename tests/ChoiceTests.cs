@@ -23,6 +23,16 @@ public class ChoiceTests
             t.Find("AnimationHolder/Text").GetComponent<TMPro.TextMeshProUGUI>().text == text).GetComponent<Button>().onClick.Invoke();
     }
 
+    /// <summary>Plays the trial chapter past the pictures to the answers of "Left or right?".</summary>
+    static void PlayToLeftOrRight()
+    {
+        Game.Start();
+        Game.PlayChapter(1, "Choices");
+        Game.TapUntil("[Dog]");
+        Game.Choose("[Dog]");
+        Game.TapUntil("Right");
+    }
+
     [Fact]
     public void ImageOnlyChoiceUsesTheHolderForTheAnswersItOffers()
     {
@@ -77,11 +87,7 @@ public class ChoiceTests
     [Fact]
     public void UntimedQuestionAfterATimedOneWaitsForItsAnswer()
     {
-        Game.Start();
-        Game.PlayChapter(1, "Choices");
-        Game.TapUntil("[Dog]");
-        Game.Choose("[Dog]");
-        Game.TapUntil("Right");
+        PlayToLeftOrRight();
         Game.Choose("Right");
         Game.TapUntil("Back right");
 
@@ -95,11 +101,7 @@ public class ChoiceTests
     [Fact]
     public void AnAnswerIsChosenOnceEvenWhenTwoAreClicked()
     {
-        Game.Start();
-        Game.PlayChapter(1, "Choices");
-        Game.TapUntil("[Dog]");
-        Game.Choose("[Dog]");
-        Game.TapUntil("Right");
+        PlayToLeftOrRight();
 
         ClickAnswer("Right");
         ClickAnswer("Left");
@@ -112,11 +114,7 @@ public class ChoiceTests
     [Fact]
     public void ConditionLockedAnswersOpenOnlyOnceTheirConditionIsSet()
     {
-        Game.Start();
-        Game.PlayChapter(1, "Choices");
-        Game.TapUntil("[Dog]");
-        Game.Choose("[Dog]");
-        Game.TapUntil("Right");
+        PlayToLeftOrRight();
         Game.Choose("Left");
         Game.TapUntil("Further left");
 
@@ -133,12 +131,8 @@ public class ChoiceTests
     [Fact]
     public void VideoLockedAnswerOpensWithTheRewardedVideoOnly()
     {
-        Game.Start();
+        PlayToLeftOrRight();
         GlobalVariables.selectUnlockedAnswerImmediately = true;
-        Game.PlayChapter(1, "Choices");
-        Game.TapUntil("[Dog]");
-        Game.Choose("[Dog]");
-        Game.TapUntil("Right");
         Game.Choose("Left");
         Game.TapUntil("Secret path");
 
@@ -163,11 +157,7 @@ public class ChoiceTests
     [Fact]
     public void DressUpAnswersShowTheOutfitsThumbnails()
     {
-        Game.Start();
-        Game.PlayChapter(1, "Choices");
-        Game.TapUntil("[Dog]");
-        Game.Choose("[Dog]");
-        Game.TapUntil("Right");
+        PlayToLeftOrRight();
         Game.Choose("Right");
         Game.TapUntil("Back right");
         Game.Choose("Back right");
