@@ -18,6 +18,11 @@ public class NativeAdMask : NativeAdBase
     private bool appInstallAdLoaded;
 
     /// <summary>
+    /// Set by the failure callback and consumed in Update, so the fallback is shown from Update too.
+    /// </summary>
+    private bool appInstallAdFailed;
+
+    /// <summary>
     /// Any missing asset or failed registration clears this, and the cross-promo panel is shown
     /// instead. Only RequestNativeAd sets it back to true.
     /// </summary>
@@ -26,6 +31,11 @@ public class NativeAdMask : NativeAdBase
     // Update is called once per frame
     void Update()
     {
+        if (appInstallAdFailed)
+        {
+            appInstallAdFailed = false;
+            ShowCrosspromoNativeAd();
+        }
 
         if (appInstallAdLoaded)
         {
@@ -143,8 +153,9 @@ public class NativeAdMask : NativeAdBase
 
     void HandleNativeAdFailedToLoad(object sender, AdFailedToLoadEventArgs args)
     {
-        // A failed load always falls back. With hasDualAd false, the loading panel stays up.
-        ShowCrosspromoNativeAd();
+        // A failed load always falls back, in Update. With hasDualAd false, the loading panel stays
+        // up.
+        appInstallAdFailed = true;
         Debug.Log("Native ad failed to load: " + args.Message);
     }
 

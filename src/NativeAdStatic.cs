@@ -22,6 +22,12 @@ public class NativeAdStatic : NativeAdBase
     /// </summary>
     private bool appInstallAdLoaded;
 
+    /// <summary>
+    /// Set by the failure callback and cleared in Update, so the fallback is shown on the main
+    /// thread.
+    /// </summary>
+    private bool appInstallAdFailed;
+
     public bool requestAdAtAwake;
     /// <summary>
     /// Once true, RequestNativeAd just shows the ad already filled instead of loading another.
@@ -78,6 +84,12 @@ public class NativeAdStatic : NativeAdBase
     // Update is called once per frame
     private void Update()
     {
+        if(appInstallAdFailed)
+        {
+            appInstallAdFailed = false;
+            ShowCrosspromoNativeAd();
+        }
+
         if(appInstallAdLoaded)
         {
             // Cleared first so a failure below cannot make this block run again for the same ad.
@@ -199,8 +211,9 @@ public class NativeAdStatic : NativeAdBase
 
     private void HandleNativeAdFailedToLoad(object sender, AdFailedToLoadEventArgs args)
     {
-        // A failed load falls back the same way as an ad missing required assets.
-        ShowCrosspromoNativeAd();
+        // A failed load falls back the same way as an ad missing required assets, from Update like
+        // a loaded one.
+        appInstallAdFailed = true;
     }
 
     public void RequestNativeAd()

@@ -1,8 +1,10 @@
 // STAND-IN for the Google Mobile Ads plug-in (GoogleMobileAds.Api): only the members the game calls.
 // The ad network stand-in (AdNetwork) answers each request, a little later, with what a test queued
-// for it, and with "No fill" when nothing is queued. Nothing here reaches a network.
+// for it, and with "No fill" when nothing is queued; the native ad loader's events come on a thread of
+// their own, as the SDK's do on Android. Nothing here reaches a network.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using UnityEngine;
 
 namespace GoogleMobileAds.Api
@@ -130,8 +132,20 @@ namespace GoogleMobileAds.Api
         public void LoadAd(AdRequest request)
         {
             AdNetwork.Answer(AdNetwork.nativeAnswers, adUnitId,
-                ad => OnUnifiedNativeAdLoaded?.Invoke(this, new UnifiedNativeAdEventArgs { nativeAd = (UnifiedNativeAd)ad }),
-                message => OnAdFailedToLoad?.Invoke(this, new AdFailedToLoadEventArgs { Message = message }));
+                ad => OnSdkThread(() => OnUnifiedNativeAdLoaded?.Invoke(this, new UnifiedNativeAdEventArgs { nativeAd = (UnifiedNativeAd)ad })),
+                message => OnSdkThread(() => OnAdFailedToLoad?.Invoke(this, new AdFailedToLoadEventArgs { Message = message })));
+        }
+
+        /// <summary>The SDK's own thread: an exception thrown there is only logged.</summary>
+        private static void OnSdkThread(Action callback)
+        {
+            Thread thread = new Thread(() =>
+            {
+                try { callback(); }
+                catch (Exception e) { Debug.Log(e.Message); }
+            });
+            thread.Start();
+            thread.Join();
         }
     }
 

@@ -125,8 +125,13 @@ namespace UnityEngine
             return prefab;
         }
 
+        /// <summary>As in Unity, only the thread that runs the frames may call it.</summary>
         public void SetActive(bool value)
         {
+            if (Player.mainThread != null && System.Threading.Thread.CurrentThread != Player.mainThread)
+            {
+                throw new InvalidOperationException("SetActive can only be called from the main thread.");
+            }
             if (active == value) return;
             bool was = activeInHierarchy;
             active = value;
@@ -594,6 +599,7 @@ namespace UnityEngine
         internal static List<Coroutine> coroutines = new List<Coroutine>();
         internal static List<Invocation> invokes = new List<Invocation>();
         internal static bool loading;
+        internal static System.Threading.Thread mainThread;
         public static int frameCount;
         private static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
 
@@ -609,6 +615,7 @@ namespace UnityEngine
         /// <summary>Ends the running app: every object goes, time restarts and PlayerPrefs are read again.</summary>
         public static void Reset()
         {
+            mainThread = System.Threading.Thread.CurrentThread;
             foreach (GameObject go in objects.ToList()) DestroyNow(go);
             destroyQueue.Clear();
             coroutines.Clear();
@@ -638,6 +645,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            mainThread = System.Threading.Thread.CurrentThread;
             SceneManagement.SceneManager.LoadPending();
             Time.deltaTime = Step;
             Time.time += Step;

@@ -179,6 +179,7 @@ public class AdsTests
     [InlineData("icon", true, "crosspromo")]
     [InlineData("headline", false, "loading")]
     [InlineData("failed load", false, "loading")]
+    [InlineData("failed load", true, "crosspromo")]
     [InlineData("none", false, "admob")]
     public void MaskViewRequiresEveryAsset(string missing, bool dualAd, string shown)
     {
