@@ -1162,7 +1162,8 @@ public class StoryManager : MonoBehaviour
                 else
                 {
                     activeCharacter.Find("AnimationHolder/PhoneHolder/TextHolder/CharacterThumbAndNameHolder/Name").
-                        GetComponent<TextMeshProUGUI>().text = actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
+                        GetComponent<TextMeshProUGUI>().text = GetIndexOfActorName(temporaryLineForVariousPurposes.actor) == -1 ?
+                            temporaryLineForVariousPurposes.actor : actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
                 }
             }
             activeCharacter.GetComponent<StoryCharacter>().name = temporaryLineForVariousPurposes.actor;
@@ -1330,7 +1331,8 @@ public class StoryManager : MonoBehaviour
             }
             else
             {
-                nameForActiveCharacter.text = actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
+                nameForActiveCharacter.text = GetIndexOfActorName(temporaryLineForVariousPurposes.actor) == -1 ? temporaryLineForVariousPurposes.actor :
+                    actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
             }
         }
         activeCharacter.Find("AnimationHolder/PhoneHolder/TextHolder/CharacterThumbAndNameHolder/ThumbMask/CharacterThumb").GetComponent<Image>().sprite =

@@ -70,6 +70,9 @@ public class ActionTests
 
         Game.TapUntil("Another from Leo.");
         Assert.Equal("Leo", Phone<TextMeshProUGUI>("SMS", "TextHolder/CharacterThumbAndNameHolder/Name").text);
+        // Kim is not in the chapter's characters: the phones show the script's name.
+        Game.TapUntil("Wrong number.");
+        Assert.Equal("Kim", Phone<TextMeshProUGUI>("SMS", "TextHolder/CharacterThumbAndNameHolder/Name").text);
         Game.TapUntil("Reply from me.");
         Assert.Equal("WriteSMS", Character("SMS").Find("AnimationHolder").GetComponent<Animator>().CurrentState());
         Assert.Equal("Me", Phone<TextMeshProUGUI>("SMS", "TextHolder/CharacterThumbAndNameHolder/Name").text);
@@ -80,6 +83,8 @@ public class ActionTests
         Assert.False(Character("SMS").gameObject.activeInHierarchy);
         Game.TapUntil("I text first.");
         Assert.True(Character("SMS").gameObject.activeInHierarchy);
+        Game.TapUntil("Kim again.");
+        Assert.Equal("Kim", Phone<TextMeshProUGUI>("Call", "TextHolder/CharacterThumbAndNameHolder/Name").text);
 
         Game.TapUntil("Ring ring.");
         Assert.True(Game.Shows("(incoming call)"));
@@ -142,7 +147,7 @@ public class ActionTests
         PlayerPrefs.Save();
         Game.Restart();
         Game.PlayChapter(1, "Actions");
-        Game.TapUntil("A beach moment.");
+        Game.TapUntil("A beach moment.", 40);
         Assert.True(Game.Shows("[Beach]"));
         Assert.False(Game.Shows("[Anna]"));
         Game.TapUntil("Moment over.");
