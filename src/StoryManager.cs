@@ -334,10 +334,11 @@ public class StoryManager : MonoBehaviour
             }
         }
         // Conditions in ClearedConditions are removed from the global set even if an earlier
-        // chapter saved them.
+        // chapter saved them. The list is kept, as it is saved whole on each change.
         if (PlayerPrefs.HasKey("ClearedConditions"))
         {
             string[] tempConditions = PlayerPrefs.GetString("ClearedConditions").Split('#');
+            listOfClearedConditions = new List<string>(tempConditions);
             for (int i = 0; i < tempConditions.Length; i++)
             {
                 if (listOfConditionsGlobal.Contains(tempConditions[i]))

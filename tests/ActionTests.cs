@@ -210,6 +210,25 @@ public class ActionTests
     }
 
     [Fact]
+    public void AConditionClearedInAnEarlierSessionStaysClearedWhenAnotherIsSet()
+    {
+        Game.Start();
+        PlayerPrefs.SetInt("LastUnlockedChapter", 2);
+        PlayerPrefs.SetString("Conditions_Chapter1", "Old");
+        PlayerPrefs.SetString("ClearedConditions", "Old");
+        PlayerPrefs.Save();
+        Game.Restart();
+        Game.PlayChapter(2, "Conditions");
+        Game.TapUntil("Saved.");
+
+        Game.Restart();
+        Game.PlayChapter(2, "Conditions");
+        Assert.True(Game.Shows("Saved."));
+        Game.Tap();
+        Assert.True(Game.Shows("The end."));
+    }
+
+    [Fact]
     public void ResumeBringsBackWhatTheActionsShowed()
     {
         Game.Start();
