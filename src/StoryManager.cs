@@ -3207,8 +3207,9 @@ public class StoryManager : MonoBehaviour
     }
 
     /// <summary>
-    /// If the next chapter has a wait timer, the timer is started instead of unlocking it. The line
-    /// position is cleared so replaying starts at the beginning.
+    /// Only the latest unlocked chapter unlocks the next one; if that has a wait timer, the timer is
+    /// started instead of unlocking it. The line position is cleared so replaying starts at the
+    /// beginning.
     /// </summary>
     void EndChapter()
     {
@@ -3216,13 +3217,14 @@ public class StoryManager : MonoBehaviour
         PlayerPrefs.SetInt("LastCompletedChapter", GlobalVariables.lastCompletedChapter);
         Debug.Log("THE END...of chapter");
 
-        if (TimerTickChapters.Instance.totalTimesInSeconds.ContainsKey(GlobalVariables.lastUnlockedChapter + 1) &&
+        if (GlobalVariables.currentChapterSelected == GlobalVariables.lastUnlockedChapter &&
+            TimerTickChapters.Instance.totalTimesInSeconds.ContainsKey(GlobalVariables.lastUnlockedChapter + 1) &&
             TimerTickChapters.Instance.totalTimesInSeconds[GlobalVariables.lastUnlockedChapter + 1] > 0)
         {
             TimerTickChapters.Instance.AddTime(TimerTickChapters.Instance.totalTimesInSeconds[GlobalVariables.lastUnlockedChapter + 1],
                 GlobalVariables.lastUnlockedChapter + 1, null);
         }
-        else
+        else if (GlobalVariables.currentChapterSelected == GlobalVariables.lastUnlockedChapter)
         {
             GlobalVariables.lastUnlockedChapter++;
             PlayerPrefs.SetInt("LastUnlockedChapter", GlobalVariables.lastUnlockedChapter);

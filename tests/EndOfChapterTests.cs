@@ -64,6 +64,24 @@ public class EndOfChapterTests
         Assert.False(Game.Shows("The last line."));
     }
 
+    [Theory]
+    [InlineData(0)]
+    [InlineData(20)]
+    public void FinishingAnEarlierChapterAgainUnlocksNothing(int waitForChapterThree)
+    {
+        Game.Start();
+        PlayerPrefs.SetInt("LastUnlockedChapter", 2);
+        PlayerPrefs.Save();
+        Game.Restart();
+        TimerTickChapters.Instance.totalTimesInSeconds[3] = waitForChapterThree;
+        FinishShortChapter();
+
+        Assert.Equal(2, GlobalVariables.lastUnlockedChapter);
+        Assert.Equal(2, PlayerPrefs.GetInt("LastUnlockedChapter"));
+        Assert.False(PlayerPrefs.HasKey("TimerChapter"));
+        Assert.False(PlayerPrefs.HasKey("MustAnimateChapterUnlock"));
+    }
+
     [Fact]
     public void TheBundleTwoChaptersAheadIsDownloaded()
     {
