@@ -18,7 +18,8 @@ public class NativeAdMask : NativeAdBase
     private bool appInstallAdLoaded;
 
     /// <summary>
-    /// Set by the failure callback and consumed in Update, so the fallback is shown from Update too.
+    /// Set by the failure callback and consumed in Update, so the fallback, like a loaded ad, is
+    /// shown from Update.
     /// </summary>
     private bool appInstallAdFailed;
 

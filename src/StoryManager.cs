@@ -1332,8 +1332,8 @@ public class StoryManager : MonoBehaviour
             }
             else
             {
-                nameForActiveCharacter.text = GetIndexOfActorName(temporaryLineForVariousPurposes.actor) == -1 ? temporaryLineForVariousPurposes.actor :
-                    actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
+                nameForActiveCharacter.text = GetIndexOfActorName(temporaryLineForVariousPurposes.actor) == -1 ?
+                    temporaryLineForVariousPurposes.actor : actorTranslations[GetIndexOfActorName(temporaryLineForVariousPurposes.actor)];
             }
         }
         activeCharacter.Find("AnimationHolder/PhoneHolder/TextHolder/CharacterThumbAndNameHolder/ThumbMask/CharacterThumb").GetComponent<Image>().sprite =
