@@ -872,7 +872,7 @@ public class StoryManager : MonoBehaviour
         }
     }
 
-    void ShowNextLineAfterAction(string something = "")
+    void ShowNextLineAfterAction(string temporaryActionValue = "")
     {
         if (firstLoad)
         {
@@ -897,7 +897,7 @@ public class StoryManager : MonoBehaviour
         SavePrefsStoryItem();
     }
 
-    void TypeTextAction(string something)
+    void TypeTextAction(string temporaryActionValue)
     {
         if (!waitForAnimateSMStexting)
         {
@@ -2770,14 +2770,14 @@ public class StoryManager : MonoBehaviour
     /// </summary>
     IEnumerator PositionForSelfie()
     {
-        float TValue = 0.2f;
+        float interpolationFactor = 0.2f;
 
         float x = activeCharacter.GetComponent<RectTransform>().anchoredPosition.x;
         while (Mathf.Abs(x) > 1f)
         {
-            x = Mathf.Lerp(x, 0, TValue);
+            x = Mathf.Lerp(x, 0, interpolationFactor);
             activeCharacter.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, 0);
-            TValue += Time.deltaTime;
+            interpolationFactor += Time.deltaTime;
             yield return Time.deltaTime;
         }
         if (textForActiveCharacter != null)
@@ -3012,8 +3012,8 @@ public class StoryManager : MonoBehaviour
         activeAnswersHolderImagesOnly = activeChoiceHolder.GetChild(searchIndex);
 
         //setting up active choices
-        int indexBuddy = 0;
-        // indexBuddy advances only for answers that are shown, so the slots fill without gaps.
+        int shownAnswerIndex = 0;
+        // shownAnswerIndex advances only for answers that are shown, so the slots fill without gaps.
         for (int i = 0; i < currentChoicesItem.answers.Count; ++i)
         {
             if (!forceConditions)
@@ -3024,50 +3024,50 @@ public class StoryManager : MonoBehaviour
                 }
             }
 
-            ResetLockedObjectsForCurrentAnswer(activeAnswersHolderImagesOnly.GetChild(indexBuddy).Find("LockedHolder"));
+            ResetLockedObjectsForCurrentAnswer(activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).Find("LockedHolder"));
 
             if (currentChoicesItem.answers[i].action.Contains("DressUp"))
             {
-                activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(0).gameObject.SetActive(false);
-                activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).gameObject.SetActive(true);
+                activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(0).gameObject.SetActive(false);
+                activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).gameObject.SetActive(true);
                 if (currentChoicesItem.answers[i].action.Contains("DressUpOutfit") || currentChoicesItem.answers[i].action.Contains("DressUpAll"))
                 {
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).GetChild(1).GetComponent<Image>().enabled = true;
-                    SetDressUpThumbnails(activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).GetChild(1).GetComponent<Image>(),
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).GetChild(1).GetComponent<Image>().enabled = true;
+                    SetDressUpThumbnails(activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).GetChild(1).GetComponent<Image>(),
                         currentChoicesItem.answers[i].action);
                 }
                 if (currentChoicesItem.answers[i].action.Contains("DressUpHair") || currentChoicesItem.answers[i].action.Contains("DressUpAll"))
                 {
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).GetChild(0).GetComponent<Image>().enabled = true;
-                    SetDressUpThumbnails(activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).GetChild(0).GetComponent<Image>(),
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).GetChild(0).GetComponent<Image>().enabled = true;
+                    SetDressUpThumbnails(activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).GetChild(0).GetComponent<Image>(),
                         currentChoicesItem.answers[i].action);
                 }
 
                 if (GlobalVariables.holdClickToAnswer)
                 {
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetComponent<ChoiceButton>().SetAppropriateFillImage(true);
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetComponent<ChoiceButton>().SetAppropriateFillImage(true);
                 }
 
             }
             else
             {
-                if (activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).gameObject.activeSelf)
+                if (activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).gameObject.activeSelf)
                 {
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(0).gameObject.SetActive(true);
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(1).gameObject.SetActive(false);
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(0).gameObject.SetActive(true);
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(1).gameObject.SetActive(false);
                 }
 
-                activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetChild(0).GetChild(0).GetComponent<Image>().sprite = currentChoicesItem.answers[i].thumbnail;
+                activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetChild(0).GetChild(0).GetComponent<Image>().sprite = currentChoicesItem.answers[i].thumbnail;
 
                 if (GlobalVariables.holdClickToAnswer)
                 {
-                    activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetComponent<ChoiceButton>().SetAppropriateFillImage();
+                    activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetComponent<ChoiceButton>().SetAppropriateFillImage();
                 }
             }
-            activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetComponent<ChoiceButton>().responseID = currentChoicesItem.answers[i].idResponse;
-            activeAnswersHolderImagesOnly.GetChild(indexBuddy).GetComponent<ChoiceButton>().CheckLockedAnswer(currentChoicesItem.answers[i].lockedType, currentChoicesItem.answers[i].lockedTypeValue);
+            activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetComponent<ChoiceButton>().responseID = currentChoicesItem.answers[i].idResponse;
+            activeAnswersHolderImagesOnly.GetChild(shownAnswerIndex).GetComponent<ChoiceButton>().CheckLockedAnswer(currentChoicesItem.answers[i].lockedType, currentChoicesItem.answers[i].lockedTypeValue);
 
-            indexBuddy++;
+            shownAnswerIndex++;
         }
 
         activeAnswersHolderImagesOnly.GetChild(activeAnswersHolderImagesOnly.childCount - 1).Find("Text").GetComponent<TextMeshProUGUI>().text = currentChoicesItem.question.text;
@@ -3970,10 +3970,10 @@ public class StoryManager : MonoBehaviour
             // runs both ChangeBg delegates.
             if (stackOfPriorities.Count > 0 && prioritiesStackLastValue != stackOfPriorities[0]) //don't have end as last element of priority, have NotPriority instead
             {
-                int buddy1 = 0;
-                // buddy1 is incremented before the loop condition reads stackOfPriorities[buddy1 -
-                // 1]. The index therefore never drops below zero, provided a delegate was run in
-                // this pass.
+                int delegatesRun = 0;
+                // delegatesRun is incremented before the loop condition reads
+                // stackOfPriorities[delegatesRun - 1]. The index therefore never drops below zero,
+                // provided a delegate was run in this pass.
                 do
                 {
                     if (actionStack.Count > 0)
@@ -3985,9 +3985,9 @@ public class StoryManager : MonoBehaviour
                         // together.
                         tempActionDelegate(parameterStack[0]);
                         parameterStack.RemoveAt(0);
-                        buddy1++;
+                        delegatesRun++;
                     }
-                } while (stackOfPriorities.Count > buddy1 && stackOfPriorities[buddy1 - 1] == stackOfPriorities[buddy1]);
+                } while (stackOfPriorities.Count > delegatesRun && stackOfPriorities[delegatesRun - 1] == stackOfPriorities[delegatesRun]);
             }
             else if (stackOfPriorities.Count == 0 && actionStack.Count > 0)
             {
@@ -4026,23 +4026,23 @@ public class StoryManager : MonoBehaviour
     /// </summary>
     void SortActionsByPriority()
     {
-        System.Array A = System.Enum.GetValues(typeof(ActionPriorities));
-        int buddy = 0;
-        for (int priority = 0, len = A.Length; priority < len; ++priority)
+        System.Array priorities = System.Enum.GetValues(typeof(ActionPriorities));
+        int sortedCount = 0;
+        for (int priority = 0, len = priorities.Length; priority < len; ++priority)
         {
-            for (int i = buddy; i < temporaryActions.Count; ++i)
+            for (int i = sortedCount; i < temporaryActions.Count; ++i)
             {
                 // The match is a case-insensitive substring test. "HiddenSms" and "SmsMe" count as
                 // Sms, "PhoneCallMe" counts as PhoneCall, "AnimatedMomentEnd" counts as MomentEnd,
                 // and "ParticleStopLoop" counts as ParticleStop.
-                if (temporaryActions[i].ToLowerInvariant().Contains(A.GetValue(priority).ToString().ToLowerInvariant()))
+                if (temporaryActions[i].ToLowerInvariant().Contains(priorities.GetValue(priority).ToString().ToLowerInvariant()))
                 {
                     // Matches are swapped into the front region, so tokens of equal priority can
                     // change their relative order.
-                    string temp = temporaryActions[buddy];
-                    temporaryActions[buddy] = temporaryActions[i];
+                    string temp = temporaryActions[sortedCount];
+                    temporaryActions[sortedCount] = temporaryActions[i];
                     temporaryActions[i] = temp;
-                    buddy++;
+                    sortedCount++;
                 }
             }
         }
