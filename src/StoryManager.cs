@@ -890,7 +890,6 @@ public class StoryManager : MonoBehaviour
         }
         else
         {
-            temporaryLineForVariousPurposes = temporaryLineForVariousPurposes;
             doAction = TypeTextAction;
         }
 
@@ -1006,7 +1005,7 @@ public class StoryManager : MonoBehaviour
             // keeps the same side. Middle, used by the narrator and SMS, always returns to Left.
             if (!dontChangeCharacterPositionFirstTime)
             {
-                if ((int)characterPosition == 0 && shouldAnimateCharacter)
+                if (characterPosition == Positions.Left && shouldAnimateCharacter)
                 {
                     characterPosition = Positions.Right;
                 }
@@ -3728,17 +3727,17 @@ public class StoryManager : MonoBehaviour
 
     void DressUpHairAction(string temporaryActionValue)
     {
-        string[] tempDressActionValue1 = temporaryActionValue.Split('_');
-        string characterName1 = tempDressActionValue1.Length == 2 ? tempDressActionValue1[1] : "Me";
-        if (activeCharacter != null && activeCharacter.GetComponent<StoryCharacter>().name.Equals(characterName1))
+        string[] tempDressActionValue = temporaryActionValue.Split('_');
+        string characterName = tempDressActionValue.Length == 2 ? tempDressActionValue[1] : "Me";
+        if (activeCharacter != null && activeCharacter.GetComponent<StoryCharacter>().name.Equals(characterName))
         {
             if (GlobalVariables.characterTypeIsAnima2D)
             {
-                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue1[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue[0]);
             }
             else
             {
-                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue1[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue[0]);
             }
             SoundManager.Instance.Play_SuccessSound();
         }
@@ -3746,30 +3745,30 @@ public class StoryManager : MonoBehaviour
         {
             if (GlobalVariables.characterTypeIsAnima2D)
             {
-                allCharactersHolder.Find("Character_" + characterName1).GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue1[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue[0]);
             }
             else
             {
-                allCharactersHolder.Find("Character_" + characterName1).GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue1[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue[0]);
             }
         }
     }
 
     void DressUpAllAction(string temporaryActionValue)
     {
-        string[] tempDressActionValue2 = temporaryActionValue.Split('_');
-        string characterName2 = tempDressActionValue2.Length == 2 ? tempDressActionValue2[1] : "Me";
-        if (activeCharacter != null && activeCharacter.GetComponent<StoryCharacter>().name.Equals(characterName2))
+        string[] tempDressActionValue = temporaryActionValue.Split('_');
+        string characterName = tempDressActionValue.Length == 2 ? tempDressActionValue[1] : "Me";
+        if (activeCharacter != null && activeCharacter.GetComponent<StoryCharacter>().name.Equals(characterName))
         {
             if (GlobalVariables.characterTypeIsAnima2D)
             {
-                activeCharacter.GetComponent<StoryCharacter>().SetupOutfitForCharacter(tempDressActionValue2[0]);
-                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue2[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupOutfitForCharacter(tempDressActionValue[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue[0]);
             }
             else
             {
-                activeCharacter.GetComponent<StoryCharacter>().SetupOutfitForCharacter_simple2D(tempDressActionValue2[0]);
-                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue2[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupOutfitForCharacter_simple2D(tempDressActionValue[0]);
+                activeCharacter.GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue[0]);
             }
             SoundManager.Instance.Play_SuccessSound();
         }
@@ -3777,13 +3776,13 @@ public class StoryManager : MonoBehaviour
         {
             if (GlobalVariables.characterTypeIsAnima2D)
             {
-                allCharactersHolder.Find("Character_" + characterName2).GetComponent<StoryCharacter>().SetupOutfitForCharacter(tempDressActionValue2[0]);
-                allCharactersHolder.Find("Character_" + characterName2).GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue2[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupOutfitForCharacter(tempDressActionValue[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupHairForCharacter(tempDressActionValue[0]);
             }
             else
             {
-                allCharactersHolder.Find("Character_" + characterName2).GetComponent<StoryCharacter>().SetupOutfitForCharacter_simple2D(tempDressActionValue2[0]);
-                allCharactersHolder.Find("Character_" + characterName2).GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue2[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupOutfitForCharacter_simple2D(tempDressActionValue[0]);
+                allCharactersHolder.Find("Character_" + characterName).GetComponent<StoryCharacter>().SetupHairForCharacter_simple2D(tempDressActionValue[0]);
             }
         }
     }
@@ -3922,10 +3921,10 @@ public class StoryManager : MonoBehaviour
 
     void AnimatedMomentPlayAnimationFirstAction(string temporaryActionValue)
     {
-        string[] tempArray1 = temporaryActionValue.Split('_');
-        if (tempArray1.Length == 2)
+        string[] tempArray = temporaryActionValue.Split('_');
+        if (tempArray.Length == 2)
         {
-            MomentsHandler.Instance.AnimatedMomentPlayAnimation(tempArray1[0], tempArray1[1]);
+            MomentsHandler.Instance.AnimatedMomentPlayAnimation(tempArray[0], tempArray[1]);
         }
     }
 
