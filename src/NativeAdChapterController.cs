@@ -157,7 +157,6 @@ public class NativeAdChapterController : MonoBehaviour
 
     public GameObject InstantiateAdditionalNativeAd()
     {
-        GameObject nativaAd = Instantiate(nativeAdPrefab);
-        return nativaAd;
+        return Instantiate(nativeAdPrefab);
     }
 }
